@@ -79,7 +79,8 @@ internal sealed class CloudStandIn : IDisposable
         _process.ErrorDataReceived += (_, e) => { lock (_output) { _output.AppendLine(e.Data); } };
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
-        if (!SpinWait.SpinUntil(() => Output.Contains("Now listening on") || _process.HasExited, TimeSpan.FromSeconds(30)))
+        SpinWait.SpinUntil(() => Output.Contains("Now listening on") || _process.HasExited, TimeSpan.FromSeconds(30));
+        if (_process.HasExited || !Output.Contains("Now listening on"))
         {
             throw new TimeoutException("the cloud stand-in did not start:\n" + Output);
         }
