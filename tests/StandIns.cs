@@ -18,16 +18,11 @@ internal static class StandIns
     /// </summary>
     public static (int Exit, string Stdout, string Stderr) RunDorbeTix(Dictionary<string, string>? env, params string[] args)
     {
-        var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "DorbeTix"))
+        var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "DorbeTix"), args)
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
-        foreach (var a in args)
-        {
-            psi.ArgumentList.Add(a);
-        }
-
         foreach (var (key, value) in env ?? new())
         {
             psi.Environment[key] = value;
@@ -67,12 +62,12 @@ internal sealed class CloudStandIn : IDisposable
         BaseUrl = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
         probe.Stop();
 
-        var psi = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in new[] { StandIns.Metadata("CloudStandIn"), "--urls", BaseUrl,
-                     "--username", Username, "--password", Password, "--queue", Queue })
+        var psi = new ProcessStartInfo("dotnet", [StandIns.Metadata("CloudStandIn"), "--urls", BaseUrl,
+            "--username", Username, "--password", Password, "--queue", Queue])
         {
-            psi.ArgumentList.Add(a);
-        }
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
 
         _process = Process.Start(psi)!;
         _process.OutputDataReceived += (_, e) => { lock (_output) { _output.AppendLine(e.Data); } };
