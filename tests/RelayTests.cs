@@ -14,8 +14,18 @@ public class RelayTests
         using var cloud = new CloudStandIn();
         File.WriteAllText(Path.Combine(cloud.Queue, "001.xml"), "<?xml version=\"1.0\"?><QBXML/>");
         var console = new StringWriter();
+        // The synchronized writer locks on itself, so reading under the same lock never races a write.
+        var writer = TextWriter.Synchronized(console);
+        string Log()
+        {
+            lock (writer)
+            {
+                return console.ToString();
+            }
+        }
+
         var original = Console.Out;
-        Console.SetOut(TextWriter.Synchronized(console));
+        Console.SetOut(writer);
         try
         {
             // As Program.Main joins it, with a Config made here: Config.Load stops at DPAPI off Windows.
@@ -25,8 +35,8 @@ public class RelayTests
             using var host = builder.Build();
             await host.StartAsync();
             Assert.True(
-                SpinWait.SpinUntil(() => console.ToString().Contains("backing off"), TimeSpan.FromSeconds(30)),
-                console.ToString());
+                SpinWait.SpinUntil(() => Log().Contains("backing off"), TimeSpan.FromSeconds(30)),
+                Log());
             await host.StopAsync();
         }
         finally
@@ -34,7 +44,7 @@ public class RelayTests
             Console.SetOut(original);
         }
 
-        var log = console.ToString();
+        var log = Log();
         Assert.Contains("QuickBooks max qbXML version = 16.0", log);
         Assert.Contains("cycle error: QuickBooks SDK (QBXMLRP2) is not installed on this machine.", log);
         Assert.Contains("backing off 2s after 1 consecutive failure(s).", log);
