@@ -93,9 +93,9 @@ internal static class PasswordProtector
             throw new Exception("could not locate a string \"password\" field to re-encrypt in bridge-config.json");
         }
 
-        // JsonSerializer produces the quoted form of the current value (to find it
-        // in the file) and of the replacement.
-        var oldQuoted = JsonSerializer.Serialize(p.GetString() ?? "");
+        // The current value's raw text, quotes and escapes as they stand in the file, is what
+        // is searched for; JsonSerializer produces the quoted form of the replacement.
+        var oldQuoted = p.GetRawText();
         var newQuoted = JsonSerializer.Serialize(newValue);
 
         // Searching only from the "password" key forward — not at a fixed offset —

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net.Http;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -551,9 +552,9 @@ internal static class BridgeCore
 
             // The advertised strings ("2.0","2.1",…,"16.0") are not a reliable ordering:
             // plain lexicographic max picks "9.0" over "16.0". Choose the numerically
-            // highest instead.
+            // highest instead, parsed with the invariant culture since the strings always use '.'.
             return versions
-                .OrderByDescending(v => double.TryParse(v, out var n) ? n : 0)
+                .OrderByDescending(v => double.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var n) ? n : 0)
                 .FirstOrDefault();
         }
         catch (Exception ex)
