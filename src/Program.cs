@@ -85,7 +85,7 @@ internal static class Program
         var mutexName = @"Global\DorbeTix_" + BridgeCore.SanitizeForMutex(cfg.Username);
         // The name depends only on the username, so two configs with the same username share one
         // lock even if their cloud URLs differ.
-        using var singleInstance = new Mutex(initiallyOwned: false, mutexName, out var created);
+        using var singleInstance = new Mutex(initiallyOwned: false, mutexName, out _);
         bool haveLock;
         // A zero timeout makes this a non-blocking try-lock.
         try { haveLock = singleInstance.WaitOne(TimeSpan.Zero); }
@@ -206,9 +206,8 @@ internal static class Program
             return proc;
         }
 
-        var current = System.Diagnostics.Process.GetCurrentProcess()
+        return System.Diagnostics.Process.GetCurrentProcess()
             .MainModule?.FileName ?? throw new InvalidOperationException("could not determine the executable path");
-        return current;
     }
 
     private static bool HasFlag(string[] args, string flag) =>
